@@ -9,6 +9,7 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -497,6 +498,10 @@ public sealed class MainWindow : Window
         addBox.Children.Add(msg);
         stack.Children.Add(Glass(addBox, 18));
 
+        // The list, with a search box.
+        var list = new StackPanel { Spacing = 8 };
+        var search = Field("Search", "", 240); search.Height = 34; search.Margin = new Thickness(0, 0, 10, 0);
+
         // The Join button and Enter in the field both need a non-blank, trimmed address. The "!"
         // relies on the null-coalescing check just before it.
         join.Click += async (_, _) => { if ((addr.Text ?? "").Trim().Length > 0) await JoinAddress(addr.Text!.Trim(), msg); };
@@ -513,9 +518,6 @@ public sealed class MainWindow : Window
             _ = Reload();
         };
 
-        // The list, with a search box.
-        var list = new StackPanel { Spacing = 8 };
-        var search = Field("Search", "", 240); search.Height = 34; search.Margin = new Thickness(0, 0, 10, 0);
         var refresh = Secondary("Refresh", 34);
         var head = new DockPanel { LastChildFill = false };
         DockPanel.SetDock(refresh, Dock.Right);

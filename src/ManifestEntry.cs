@@ -30,24 +30,6 @@ public record LauncherBuild(
     string sha256,
     long size);
 
-public class SavedServer
-{
-    public string Name { get; set; } = "";
-    public string Address { get; set; } = "";
-}
-
-/// <summary>
-/// Keys absent from a saved settings file leave these empty defaults in place rather than null.
-/// </summary>
-public class Settings
-{
-    public string Name { get; set; } = "";
-    public string View { get; set; } = "";
-    public string Station { get; set; } = "";
-    public List<SavedServer> Servers { get; set; } = [];
-    public string Last { get; set; } = ""; // The server the player picked last in the list
-}
-
 [JsonSourceGenerationOptions(WriteIndented = true, PropertyNameCaseInsensitive = true)]
 [JsonSerializable(typeof(Settings))]
 [JsonSerializable(typeof(Dictionary<string, string[]>))]

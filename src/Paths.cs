@@ -33,6 +33,10 @@ public static class Paths {
 	public static readonly string SettingsFile = Path.Combine(Data, "settings.json");
 	public static string Program => AppContext.BaseDirectory;
 
+	/// A folder an installed copy ships beside the launcher (game, server): in Contents/Resources inside a .app bundle.
+	public static string Shipped(string folder) =>
+		Path.Combine(AppBundle() is { } app ? Path.Combine(app, "Contents", "Resources") : Program, folder);
+
 	/// The .app bundle we're running from, if any.
 	public static string? AppBundle() {
 		// Walks up to the root; the nearest .app ancestor wins.
