@@ -40,31 +40,17 @@ public static class DedicatedServer
     /// <summary>The value of key in [section], its quotes removed; null when it isn't there.</summary>
     static string? Get(string section, string key)
     {
-        string? current = null;
-        foreach (var line in File.ReadAllLines(ConfigPath).Select(l => l.Trim()))
-        {
-            if (line.StartsWith('[')) current = line.Trim('[', ']').Trim();
-            else if (current == section && line.Split('=', 2) is [var k, var v] && k.Trim() == key) return v.Trim().Trim('"');
-        }
-        return null;
+        var (lines, at, _) = Locate(section, key);
+        return at < 0 ? null : lines[at].Split('=', 2)[1].Trim().Trim('"');
     }
 
     /// <summary>Writes "key = value" in place of key inside [section], adding the key or the
     /// section when absent; every other line stays as it was.</summary>
     public static void Set(string section, string key, string value)
     {
-        var lines = File.ReadAllLines(ConfigPath).ToList();
-        string? current = null;
-        int end = -1;   // the last line of [section] that isn't blank
-        for (int i = 0; i < lines.Count; i++)
-        {
-            var line = lines[i].Trim();
-            if (line.StartsWith('[')) { current = line.Trim('[', ']').Trim(); if (current == section) end = i; continue; }
-            if (current != section) continue;
-            if (line.Split('=', 2) is [var k, _] && k.Trim() == key) { lines[i] = $"{key} = {value}"; File.WriteAllLines(ConfigPath, lines); return; }
-            if (line.Length > 0) end = i;
-        }
-        if (end >= 0) lines.Insert(end + 1, $"{key} = {value}");
+        var (lines, at, end) = Locate(section, key);
+        if (at >= 0) lines[at] = $"{key} = {value}";
+        else if (end >= 0) lines.Insert(end + 1, $"{key} = {value}");
         else
         {
             if (lines.Count > 0) lines.Add("");
@@ -72,6 +58,24 @@ public static class DedicatedServer
             lines.Add($"{key} = {value}");
         }
         File.WriteAllLines(ConfigPath, lines);
+    }
+
+    /// <summary>The config's lines, the index of key's line in [section] (-1 when absent), and of
+    /// the section's last line that isn't blank (-1 when there is no such section).</summary>
+    static (List<string> lines, int at, int end) Locate(string section, string key)
+    {
+        var lines = File.ReadAllLines(ConfigPath).ToList();
+        string? current = null;
+        int end = -1;
+        for (int i = 0; i < lines.Count; i++)
+        {
+            var line = lines[i].Trim();
+            if (line.StartsWith('[')) { current = line.Trim('[', ']').Trim(); if (current == section) end = i; continue; }
+            if (current != section) continue;
+            if (line.Split('=', 2) is [var k, _] && k.Trim() == key) return (lines, i, end);
+            if (line.Length > 0) end = i;
+        }
+        return (lines, -1, end);
     }
 
     /// <summary>Starts the server with the config; null once started, else what went wrong.</summary>
