@@ -72,9 +72,11 @@ public static class Servers
         catch { return null; }
     }
 
-    /// <summary>The address a player would recognise: host:port/path, "/" trimmed.</summary>
+    /// <summary>The address a player would recognise: host:port/path, "/" trimmed. An https root
+    /// that BaseUrl would read back as http keeps its scheme.</summary>
     public static string Display(Uri b) =>
-        b.Scheme == "https" && b.IsDefaultPort ? b.Host + b.AbsolutePath.TrimEnd('/')
+        b.Scheme == "https" && b.IsDefaultPort && b.AbsolutePath != "/" ? b.Host + b.AbsolutePath.TrimEnd('/')
+        : b.Scheme == "https" ? "https://" + b.Authority + b.AbsolutePath.TrimEnd('/')
         : $"{b.Host}:{b.Port}{b.AbsolutePath.TrimEnd('/')}";
 
     /// <summary>Ask one address for its status. Nothing is sent beyond the request itself.</summary>

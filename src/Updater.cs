@@ -115,7 +115,7 @@ public static class Updater
         }
         Say("Checking the download…");
         await using (var f = File.OpenRead(zip))
-        { var sha = Convert.ToHexStringLower(await SHA256.HashDataAsync(f)); if (sha != build.sha256) { Say("The update didn't pass its check; it will try again next time."); File.Delete(zip); return; } }
+        { var sha = Convert.ToHexStringLower(await SHA256.HashDataAsync(f)); if (sha != build.sha256) { Say("The update didn't pass its check; it will try again next time."); f.Close(); File.Delete(zip); return; } }
 
         var staged = Path.Combine(Paths.Updates, "staged");
         if (Directory.Exists(staged)) Directory.Delete(staged, true);

@@ -22,7 +22,9 @@ public class ServersTests
 
         Assert.Equal("play.test/mp", Servers.Display(new Uri("https://play.test/mp/")));
         Assert.Equal("play.test:1212", Servers.Display(new Uri("http://play.test:1212/")));
-        Assert.Equal("play.test:8443/a", Servers.Display(new Uri("https://play.test:8443/a/")));
+        Assert.Equal("https://play.test:8443/a", Servers.Display(new Uri("https://play.test:8443/a/")));
+        foreach (var root in new[] { "https://play.test:8443/a/", "https://play.test/", "http://play.test/" })
+            Assert.Equal(root, Url(Servers.Display(new Uri(root))));
     }
 
     [Fact]
