@@ -82,12 +82,11 @@ public sealed class MainWindow : Window
             var col = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             col.Children.Add(figure); col.Children.Add(label);
             var box = new Border { Width = 72, Height = 68, CornerRadius = new CornerRadius(14), Child = col, Margin = new Thickness(10, 3), Cursor = new Cursor(StandardCursorType.Hand), Background = Brushes.Transparent };
-            string k = key;
-            box.PointerPressed += (_, _) => Show(k);
+            box.PointerPressed += (_, _) => Show(key);
             // Hover only changes tabs that are not selected, so moving the pointer over the open
             // tab never hides its highlight.
-            box.PointerEntered += (_, _) => { if (_tab != k) box.Background = Look.B(Color.Parse("#14FFFFFF")); };
-            box.PointerExited += (_, _) => { if (_tab != k) box.Background = Brushes.Transparent; };
+            box.PointerEntered += (_, _) => { if (_tab != key) box.Background = Look.B(Color.Parse("#14FFFFFF")); };
+            box.PointerExited += (_, _) => { if (_tab != key) box.Background = Brushes.Transparent; };
             _tabs[key] = (box, figure, label);
             DockPanel.SetDock(box, Dock.Top);
             bar.Children.Add(box);
@@ -222,12 +221,11 @@ public sealed class MainWindow : Window
     {
         // Horizontal scrolling is disabled so page content is measured against the window width
         // and wrapped text reflows.
-        var scroll = new ScrollViewer
+        return new ScrollViewer
         {
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             Content = new Border { Padding = new Thickness(48, 40, 48, 40), Child = content },
         };
-        return scroll;
     }
 
     /// <summary>Which view game rounds start in: a small two-way switch used by Play and Settings.</summary>
@@ -725,7 +723,7 @@ public sealed class MainWindow : Window
         // refreshing its own controls.
         Action changed = () => Dispatcher.UIThread.Post(sync);
         DedicatedServer.Changed += changed;
-        ((Visual)stack).DetachedFromVisualTree += (_, _) => DedicatedServer.Changed -= changed;
+        stack.DetachedFromVisualTree += (_, _) => DedicatedServer.Changed -= changed;
         sync();
 
         // The smoke test starts the server from here.
