@@ -357,11 +357,11 @@ public sealed class MainWindow : Window
         {
             // Math.Max maps a cleared selection (-1) to places[0], which is single-player. Last is
             // saved before launching so the next visit preselects the same place.
-            string where1 = places[Math.Max(0, where.SelectedIndex)];
-            Settings.Current.Last = where1;
+            string place = places[Math.Max(0, where.SelectedIndex)];
+            Settings.Current.Last = place;
             Settings.Current.Save();
-            if (where1.Length == 0) await Game.Play();                 // single-player
-            else await JoinAddress(where1, status);                    // a server
+            if (place.Length == 0) await Game.Play();                 // single-player
+            else await JoinAddress(place, status);                    // a server
         };
 
         // Right: the servers online now, and the launcher itself.
